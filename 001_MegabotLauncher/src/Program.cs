@@ -142,7 +142,7 @@ namespace Megabot.Launcher
                 {
                     StartInfo =
                     {
-                        FileName = Assembly.GetExecutingAssembly().Location,
+                        FileName = Environment.ProcessPath,
                         Arguments = StringArrayEx.ToString(Arguments)
                     }
                 }.Start();
@@ -344,7 +344,7 @@ namespace Megabot.Launcher
                 // none.
                 if (args.Length == 0)
                 {
-                    BaseBot.Callbacks.OnLog?.Invoke(LogTypes.Warning, LogContexts.Console, "No startup execution commands. Skipping...", null);
+                    BaseBot.Callbacks.OnLog?.Invoke(LogTypes.Warn, LogContexts.Console, "No startup execution commands. Skipping...", null);
                 }
             };
 
@@ -376,7 +376,7 @@ namespace Megabot.Launcher
                             new Logger.String(": " + message, Logger.InfoColor, System.Drawing.Color.Empty)
                         });
                         return;
-                    case LogTypes.Warning:
+                    case LogTypes.Warn:
                         Logger.Warn(new Logger.String[]
                         {
                             new Logger.String(text, System.Drawing.Color.Black, Logger.WarnColor),
@@ -505,9 +505,9 @@ namespace Megabot.Launcher
                     mod.Enabled = Handler.Text.ToBool(mod.Enabled);
                 })
                 {
-                    Execution = Command.Executions.AllContexts,
+                    Execution = Command.Executions.Anytime,
                     Priority = Command.Priorities.Admin,
-                    Type = Command.Types.Dynamic,
+                    Type = Command.Types.Property,
                     Value = mod,
                     Property = propertyInfo,
                     CommandType = propertyInfo.PropertyType,
@@ -531,9 +531,9 @@ namespace Megabot.Launcher
                     }), new Discord.Color?(Discord.Color.Orange)));
                 })
                 {
-                    Execution = Command.Executions.AllContexts,
-                    Priority = Command.Priorities.Public,
-                    Type = Command.Types.Static,
+                    Execution = Command.Executions.Anytime,
+                    Priority = Command.Priorities.Normal,
+                    Type = Command.Types.Function,
                     Help = "Prints few basic informations about " + mod.Informations.ToStringSimple() + " mod."
                 });
             }
@@ -607,13 +607,13 @@ namespace Megabot.Launcher
 
                 // Console-only commands are refused while any bot is running, whatever their
                 // priority.
-                if (command2.Execution == Command.Executions.Console)
+                if (command2.Execution == Command.Executions.LoggedOut)
                 {
                     reason = "The bot needs to be logged out in order to execute this command.";
                     return false;
                 }
             }
-            else if (command2.Execution == Command.Executions.Bot)
+            else if (command2.Execution == Command.Executions.LoggedIn)
             {
                 reason = "A bot needs to be active and logged in to execute this command.";
                 return false;

@@ -139,7 +139,7 @@ namespace Megabot.Launcher
                 {
                     StartInfo = new ProcessStartInfo()
                     {
-                        FileName = Assembly.GetExecutingAssembly().Location,
+                        FileName = Environment.ProcessPath,
                         Arguments = StringArrayEx.ToString(Arguments),
                     }
                 }.Start();

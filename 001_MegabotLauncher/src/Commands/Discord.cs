@@ -48,7 +48,7 @@ namespace Megabot.Launcher.Commands
 	{
 		public const bool Debug = false;
 		public const int Time = 10;
-		public const Console.Animator.Animation.PlayModes PlayMode = Console.Animator.Animation.PlayModes.Regular;
+		public const Console.Animator.Animation.PlayModes PlayMode = Console.Animator.Animation.PlayModes.Normal;
 
 		[Command(Subname = "playanim", Help = "Plays an animation at high framerate.")]
 		public static void Play()
@@ -82,12 +82,12 @@ namespace Megabot.Launcher.Commands
 	[Console.Factory]
 	public class Discord : BaseLibrary
 	{
-		[Command(Subname = "say", Help = "It will send a message to the main channel of the Bot.", Execution = Command.Executions.BotHasToBeRunning)]
+		[Command(Subname = "say", Help = "It will send a message to the main channel of the Bot.", Execution = Command.Executions.LoggedIn)]
 		public static void Say()
 		{
 			Reply(CommandLibrary.Text);
 		}
-		[Command(Subname = "game", Help = "Game name displayed under the bot's user profile.", Execution = Command.Executions.BotHasToBeRunning)]
+		[Command(Subname = "game", Help = "Game name displayed under the bot's user profile.", Execution = Command.Executions.LoggedIn)]
 		public static string Game
 		{
 			get
@@ -99,7 +99,7 @@ namespace Megabot.Launcher.Commands
 				GlobalBot.Connection.SetGame(value);
 			}
 		}
-		[Command(Subname = "status", Help = "Bot's user status.", Execution = Command.Executions.BotHasToBeRunning)]
+		[Command(Subname = "status", Help = "Bot's user status.", Execution = Command.Executions.LoggedIn)]
 		public static string Status
 		{
 			get
@@ -116,7 +116,7 @@ namespace Megabot.Launcher.Commands
 		/// <summary>
 		/// Only allowed while no bot is running, because a bot takes the token when it starts.
 		/// </summary>
-		[Command(Subname = "token", Help = "Sets the token for the launcher. Any launched bot will use this token", Execution = Console.Components.Command.Executions.WhenNoBot)]
+		[Command(Subname = "token", Help = "Sets the token for the launcher. Any launched bot will use this token", Execution = Console.Components.Command.Executions.LoggedOut)]
 		public static string Token
 		{
 			get
@@ -128,14 +128,14 @@ namespace Megabot.Launcher.Commands
 				Data.Global.Token = value;
 			}
 		}
-		[Command(Subname = "start", Help = "Starts up a new bot that has been loaded at runtime from file.", Execution = Command.Executions.WhenNoBot)]
+		[Command(Subname = "start", Help = "Starts up a new bot that has been loaded at runtime from file.", Execution = Command.Executions.LoggedOut)]
 		public static void Launch()
 		{
 			// The remaining command text is passed on as the bot to load, together with the
 			// launcher's own arguments.
 			Program.InstallBot(CommandLibrary.Text, Program.Arguments);
 		}
-		[Command(Subname = "stop", Help = "Stops the bot that's currently running.", Execution = Command.Executions.BotHasToBeRunning)]
+		[Command(Subname = "stop", Help = "Stops the bot that's currently running.", Execution = Command.Executions.LoggedIn)]
 		public static void Stop()
 		{
 			Program.UninstallBot();
