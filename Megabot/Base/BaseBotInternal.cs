@@ -90,7 +90,7 @@ namespace Megabot.Base
         {
             Global.Bot = this;
             stopping = false;
-            DiscordSocketConfig config = new DiscordSocketConfig { GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent };
+            DiscordSocketConfig config = new DiscordSocketConfig { GatewayIntents = GatewayIntents.Guilds | GatewayIntents.GuildMessages | GatewayIntents.DirectMessages | GatewayIntents.MessageContent };
             string host = Environment.GetEnvironmentVariable("MEGABOT_DISCORD_HOST");
             if (!string.IsNullOrEmpty(host))
             {
