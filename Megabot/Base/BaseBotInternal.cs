@@ -117,7 +117,7 @@ namespace Megabot.Base
             // Discord.Net reconnects after other closes, but not after these two.
             client.Disconnected += exception =>
             {
-                if (exception.InnerException is WebSocketClosedException closed && (closed.CloseCode == 4006 || closed.CloseCode == 4014))
+                if (exception?.InnerException is WebSocketClosedException closed && (closed.CloseCode == 4006 || closed.CloseCode == 4014))
                 {
                     Dispose();
                 }
