@@ -32,8 +32,8 @@ namespace Megabot.Console
         public static Color WarnColor = Color.Gold;
         public static Color ErrorColor = Color.OrangeRed;
         public static Color CriticalColor = Color.Red;
-        public static Color CommandColor = Color.DeepSkyBlue;
-        public static Color MessageColor = Color.LightGreen;
+        private static readonly Color CommandColor = Color.DeepSkyBlue;
+        private static readonly Color MessageColor = Color.LightGreen;
 
         private static readonly object Lock = new object();
         private static bool loading;
