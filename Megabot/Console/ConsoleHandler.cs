@@ -74,13 +74,13 @@ namespace Megabot.Console
                 object result = command.Method?.Invoke(null, null);
                 if (command.Type == Command.Types.Property)
                 {
-                    if (Text.Length > 0 && command.Action == null)
+                    if (Text.Length > 0 && command.Action != null)
                     {
-                        command.Property.SetValue(command.Value, TypeDescriptor.GetConverter(command.CommandType).ConvertFromInvariantString(Text));
+                        command.Action();
                     }
                     else if (Text.Length > 0)
                     {
-                        command.Action();
+                        command.Property.SetValue(command.Value, TypeDescriptor.GetConverter(command.CommandType).ConvertFromInvariantString(Text));
                     }
                     result = command.FullName + ": " + command.Property.GetValue(command.Value);
                 }
@@ -88,11 +88,15 @@ namespace Megabot.Console
                 {
                     command.Action?.Invoke();
                 }
-                if (result != null && Global.Bot?.Connection.Context != null)
+                if (result == null)
+                {
+                    return;
+                }
+                if (Global.Bot?.Connection.Context != null)
                 {
                     BaseLibrary.Reply(result.ToString());
                 }
-                else if (result != null)
+                else
                 {
                     Logger.Info(result.ToString());
                 }

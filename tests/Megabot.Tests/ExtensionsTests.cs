@@ -54,7 +54,8 @@ namespace Megabot.Tests
 
         private static Assembly Load(string part)
         {
-            return new PartContext(Running.Build(part + "_MegabotLauncher", "MegabotLauncher.dll")).LoadFromAssemblyPath(Running.Build(part + "_MegabotLauncher", "MegabotLauncher.dll"));
+            string path = Running.Build(part + "_MegabotLauncher", "MegabotLauncher.dll");
+            return new PartContext(path).LoadFromAssemblyPath(path);
         }
 
         private class PartContext : AssemblyLoadContext
