@@ -79,6 +79,12 @@ namespace Megabot.Launcher
                 // Each line is checked against the console command list before it runs. An invalid
                 // line is logged with its reason and skipped, and the loop keeps going.
                 string text = System.Console.ReadLine();
+                if (text == null)
+                {
+                    // End of input quits, as the quit command does.
+                    AppCallbacks.OnQuit?.Invoke();
+                    return;
+                }
                 Helpers.ClearLine();
 
                 if (!IsCommandValid(Handler.CommandHandler.ConsoleCommands, text, out string fail))
@@ -159,6 +165,7 @@ namespace Megabot.Launcher
             List<string> list = new List<string>();
 
             list.AddRange(OsEx.Folder.GetFilesWithExtension(Defines.BotsFolder, "dll", SearchOption.AllDirectories));
+            list.AddRange(OsEx.Folder.GetFilesWithExtension(Defines.ModsFolder, "dll", SearchOption.AllDirectories));
 
             int bots = 0;
             int mods = 0;
@@ -171,21 +178,32 @@ namespace Megabot.Launcher
 
                 Logger.Loading(Path.GetFileName(text), i > 0);
 
-                Assembly assembly = Assembly.LoadFrom(text);
+                Assembly assembly;
                 BaseAssembly.Types type = 0;
 
-                // Bot types are checked before mod types. An assembly holding both is counted and
-                // loaded only as a bot, so its mod types are never instantiated. An assembly with
-                // neither keeps type 0 and is skipped by LoadBots and LoadMods.
-                if (assembly.GetTypes().Any((Type x) => x.IsTypeBaseType(typeof(BaseBotInternal))))
+                try
                 {
-                    bots++;
-                    type = BaseAssembly.Types.Bot;
+                    assembly = Assembly.LoadFrom(text);
+
+                    // Bot types are checked before mod types. An assembly holding both is counted and
+                    // loaded only as a bot, so its mod types are never instantiated. An assembly with
+                    // neither keeps type 0 and is skipped by LoadBots and LoadMods.
+                    if (assembly.GetTypes().Any((Type x) => x.IsTypeBaseType(typeof(BaseBotInternal))))
+                    {
+                        bots++;
+                        type = BaseAssembly.Types.Bot;
+                    }
+                    else if (assembly.GetTypes().Any((Type x) => x.IsTypeBaseType(typeof(BaseModInternal))))
+                    {
+                        mods++;
+                        type = BaseAssembly.Types.Mod;
+                    }
                 }
-                else if (assembly.GetTypes().Any((Type x) => x.IsTypeBaseType(typeof(BaseModInternal))))
+                catch (Exception ex)
                 {
-                    mods++;
-                    type = BaseAssembly.Types.Mod;
+                    // A native library, or an assembly whose references are missing, is skipped.
+                    Logger.Warn(Path.GetFileName(text) + " could have not been loaded: " + ex.Message);
+                    continue;
                 }
 
                 Global.LoadedAssemblies.Add(new BaseAssembly()

@@ -66,11 +66,17 @@ namespace Megabot.Launcher
 
             ExecuteStartup(args);
 
-            // This loop never returns on its own. The process ends only through Environment.Exit,
-            // which the OnQuit callback schedules.
+            // This loop returns only at the end of input. Otherwise the process ends through
+            // Environment.Exit, which the OnQuit callback schedules.
             while (true)
             {
                 var command = System.Console.ReadLine();
+                if (command == null)
+                {
+                    // End of input quits, as the quit command does.
+                    AppCallbacks.OnQuit?.Invoke();
+                    return;
+                }
                 Helpers.ClearLine();
 
                 // Validation depends on RuntimeBot: the same console command can be accepted or
@@ -163,19 +169,30 @@ namespace Megabot.Launcher
                 Logger.Loading(Path.GetFileName(a), (i > 0 ? true : false));
 
                 var type = BaseAssembly.Types.None;
-                var assembly = Assembly.LoadFrom(a);
+                Assembly assembly;
 
-                // An assembly holding both bot and mod types is classed as a bot only. LoadMods
-                // never looks at its mod types.
-                if (assembly.GetTypes().Any(x => x.IsTypeBaseType(typeof(BaseBotInternal))))
+                try
                 {
-                    botCount++;
-                    type = BaseAssembly.Types.Bot;
+                    assembly = Assembly.LoadFrom(a);
+
+                    // An assembly holding both bot and mod types is classed as a bot only. LoadMods
+                    // never looks at its mod types.
+                    if (assembly.GetTypes().Any(x => x.IsTypeBaseType(typeof(BaseBotInternal))))
+                    {
+                        botCount++;
+                        type = BaseAssembly.Types.Bot;
+                    }
+                    else if (assembly.GetTypes().Any(x => x.IsTypeBaseType(typeof(BaseModInternal))))
+                    {
+                        modCount++;
+                        type = BaseAssembly.Types.Mod;
+                    }
                 }
-                else if (assembly.GetTypes().Any(x => x.IsTypeBaseType(typeof(BaseModInternal))))
+                catch (Exception ex)
                 {
-                    modCount++;
-                    type = BaseAssembly.Types.Mod;
+                    // A native library, or an assembly whose references are missing, is skipped.
+                    Logger.Warn($"{Path.GetFileName(a)} could have not been loaded: {ex.Message}");
+                    continue;
                 }
 
                 // Assemblies with neither kind are still counted in the total reported below, but

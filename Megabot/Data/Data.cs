@@ -33,6 +33,7 @@ namespace Megabot.Data
     {
         public static string RootFolder => AppDomain.CurrentDomain.BaseDirectory;
         public static string BotsFolder => RootFolder + "Bots";
+        public static string ModsFolder => RootFolder + "Mods";
         public static string PluginsFolder => RootFolder + "Plugins";
     }
 

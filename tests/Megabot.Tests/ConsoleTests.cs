@@ -16,7 +16,8 @@ namespace Megabot.Tests
             using Launcher launcher = new Launcher(part, "-token abc -animlist");
             launcher.WaitFor("MEGABOT v1.0");
             launcher.WaitFor("Machine Name: ");
-            launcher.WaitFor("Found 2 assemblies of which there is 1 bot and 1 mod.");
+            launcher.WaitFor("native.dll could have not been loaded: ");
+            launcher.WaitFor("Found 3 assemblies of which there is 1 bot and 1 mod.");
             launcher.WaitFor("+ Example Bot v1.0 (examplebot)");
             launcher.WaitFor("+ Example Mod v1.0 (example)");
             launcher.WaitFor("Executing argument token abc.");
@@ -69,7 +70,7 @@ namespace Megabot.Tests
         {
             using Launcher launcher = new Launcher(part);
             launcher.WaitFor("MEGABOT v1.0");
-            launcher.WaitFor("Found 2 assemblies");
+            launcher.WaitFor("Found 3 assemblies");
             launcher.Send("logo");
             Assert.Contains("█", launcher.WaitFor("MEGABOT v1.0"));
         }

@@ -66,7 +66,7 @@ namespace Megabot.Launcher.Extensions
 			Size sSize = new Size((int)(source.Width * sMax), (int)(source.Height * sMax));
 			// Width is doubled because two characters are written per source column, roughly
 			// making up for console cells being taller than wide.
-			Bitmap bSource = new Bitmap(source, sSize.Width * 2, sSize.Height); // scaling
+			using Bitmap bSource = new Bitmap(source, sSize.Width * 2, sSize.Height); // scaling
 			for (int iLoopY = 0; iLoopY < sSize.Height; iLoopY++)
 			{
 				for (int iLoopX = 0; iLoopX < sSize.Width; iLoopX++)
@@ -81,7 +81,11 @@ namespace Megabot.Launcher.Extensions
 
 		public static void DrawLogo()
 		{
-			ConsoleWriteImage(new Bitmap(Image.FromFile(Defines.RootFolder + "logo")), 67);
+			using (Image image = Image.FromFile(Defines.RootFolder + "logo"))
+			using (Bitmap bitmap = new Bitmap(image))
+			{
+				ConsoleWriteImage(bitmap, 67);
+			}
 			Colorful.Console.WriteLine("   MEGABOT v1.0 Discord bot launcher which manages externally written Bots and Mod plugins.", Color.LightBlue);
 			Colorful.Console.WriteLine("   © Jan Novak 2018 All rights reserved. This piece of software has been developed by jan (jan.novak@example.com).", Color.LightBlue);
 			Colorful.Console.WriteLine();
