@@ -36,7 +36,7 @@ namespace Megabot.Launcher
 
         public static void DrawTitle()
         {
-            Megabot.Launcher.Extensions.ImageToConsoleEx.DrawLogo();
+            ImageToConsoleEx.DrawLogo();
 
             Colorful.Console.WriteLine("Machine Name: " + Environment.MachineName, System.Drawing.Color.BurlyWood);
             Colorful.Console.WriteLine($"OS: {Environment.OSVersion}", System.Drawing.Color.BurlyWood);
@@ -104,16 +104,16 @@ namespace Megabot.Launcher
         /// </summary>
         private static void ExecuteStartup(string[] args)
         {
-            foreach (string text in StringArrayEx.ToString(args).Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string arg in StringArrayEx.ToString(args).Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string text2 = text.Trim();
+                string argument = arg.Trim();
                 Logger.Command(new Logger.String[]
                 {
                         new Logger.String("Executing argument "),
-                        new Logger.String(text2.Truncate(30, "..", true), System.Drawing.Color.DarkBlue, System.Drawing.Color.Gold),
+                        new Logger.String(argument.Truncate(30, "..", true), System.Drawing.Color.DarkBlue, System.Drawing.Color.Gold),
                         new Logger.String(".")
                 });
-                Handler.Run(text2.Trim(), Handler.CommandHandler.ConsoleCommands);
+                Handler.Run(argument.Trim(), Handler.CommandHandler.ConsoleCommands);
             }
         }
 
@@ -136,13 +136,9 @@ namespace Megabot.Launcher
             // Restart runs the quit handler, waits 2 seconds and starts a new process with the
             // same arguments. The new process therefore starts before the deferred exit of this
             // one.
-            AppCallbacks.OnRestart = (Action)Delegate.Combine(AppCallbacks.OnRestart, new Action(delegate ()
+            AppCallbacks.OnRestart += delegate ()
             {
-                Action onQuit = AppCallbacks.OnQuit;
-                if (onQuit != null)
-                {
-                    onQuit();
-                }
+                AppCallbacks.OnQuit?.Invoke();
                 Thread.Sleep(2000);
                 new Process
                 {
@@ -152,7 +148,7 @@ namespace Megabot.Launcher
                         Arguments = StringArrayEx.ToString(Arguments)
                     }
                 }.Start();
-            }));
+            };
         }
 
 
@@ -179,7 +175,7 @@ namespace Megabot.Launcher
                 Logger.Loading(Path.GetFileName(text), i > 0);
 
                 Assembly assembly;
-                BaseAssembly.Types type = 0;
+                BaseAssembly.Types type = BaseAssembly.Types.None;
 
                 try
                 {
@@ -187,7 +183,7 @@ namespace Megabot.Launcher
 
                     // Bot types are checked before mod types. An assembly holding both is counted and
                     // loaded only as a bot, so its mod types are never instantiated. An assembly with
-                    // neither keeps type 0 and is skipped by LoadBots and LoadMods.
+                    // neither keeps type None and is skipped by LoadBots and LoadMods.
                     if (assembly.GetTypes().Any((Type x) => x.IsTypeBaseType(typeof(BaseBotInternal))))
                     {
                         bots++;
@@ -375,14 +371,14 @@ namespace Megabot.Launcher
             {
                 // Contexts other than Console and Discord get an empty tag. Log types outside the
                 // four handled ones are dropped.
-                string text = "";
+                string outputContext = "";
                 switch (logContext)
                 {
                     case LogContexts.Console:
-                        text = "@console";
+                        outputContext = "@console";
                         break;
                     case LogContexts.Discord:
-                        text = "@discord";
+                        outputContext = "@discord";
                         break;
                 }
                 switch (logType)
@@ -390,28 +386,28 @@ namespace Megabot.Launcher
                     case LogTypes.Info:
                         Logger.Info(new Logger.String[]
                         {
-                            new Logger.String(text, System.Drawing.Color.Black, System.Drawing.Color.White),
+                            new Logger.String(outputContext, System.Drawing.Color.Black, System.Drawing.Color.White),
                             new Logger.String(": " + message, Logger.InfoColor, System.Drawing.Color.Empty)
                         });
                         return;
                     case LogTypes.Warn:
                         Logger.Warn(new Logger.String[]
                         {
-                            new Logger.String(text, System.Drawing.Color.Black, Logger.WarnColor),
+                            new Logger.String(outputContext, System.Drawing.Color.Black, Logger.WarnColor),
                             new Logger.String(": " + message, Logger.WarnColor, System.Drawing.Color.Empty)
                         });
                         return;
                     case LogTypes.Error:
                         Logger.Error(new Logger.String[]
                         {
-                            new Logger.String(text, System.Drawing.Color.Black, Logger.ErrorColor),
+                            new Logger.String(outputContext, System.Drawing.Color.Black, Logger.ErrorColor),
                             new Logger.String(": " + message, Logger.ErrorColor, System.Drawing.Color.Empty)
                         });
                         return;
                     case LogTypes.Critical:
                         Logger.Critical(new Logger.String[]
                         {
-                            new Logger.String(text, System.Drawing.Color.Black, Logger.CriticalColor),
+                            new Logger.String(outputContext, System.Drawing.Color.Black, Logger.CriticalColor),
                             new Logger.String(": " + message, Logger.CriticalColor, System.Drawing.Color.Empty)
                         });
                         return;
@@ -424,14 +420,12 @@ namespace Megabot.Launcher
             {
                 if (AppConfigs.Instance.PrintMessages)
                 {
-                    Logger.Message(string.Format("{0}/{1}: {2} (in channel {3}/{4})", new object[]
-                    {
+                    Logger.Message(string.Format("{0}/{1}: {2} (in channel {3}/{4})",
                         message.Author.Username,
                         message.Author.Id,
                         message.Content,
                         message.Channel.Name,
-                        message.Channel.Id
-                    }), null);
+                        message.Channel.Id));
                 }
             };
 
@@ -439,12 +433,10 @@ namespace Megabot.Launcher
             {
                 if (AppConfigs.Instance.PrintDirectMessages)
                 {
-                    Logger.DirectMessage(string.Format("{0}/{1}: {2}", new object[]
-                    {
+                    Logger.DirectMessage(string.Format("{0}/{1}: {2}",
                         message.Author.Username,
                         message.Author.Id,
-                        message.Content
-                    }), null);
+                        message.Content));
                 }
             };
 
@@ -453,29 +445,20 @@ namespace Megabot.Launcher
                 // Substring(1) removes the single prefix character. The message content must
                 // therefore be non-empty here.
                 string command = message.Content.Substring(1);
-                Command command2 = Handler.CommandHandler.BotAllCommands.Find((Command x) => x.FullName == command.Split(new char[]
-                {
-                        ' '
-                })[0] || x.Subname == command.Split(new char[]
-                {
-                        ' '
-                })[0]);
-                // The validity check finds a command by the same first-word match, so command2 is
+                Command cmd = Handler.CommandHandler.BotAllCommands.Find((Command x) => x.FullName == command.Split(' ')[0] || x.Subname == command.Split(' ')[0]);
+                // The validity check finds a command by the same first-word match, so cmd is
                 // non-null whenever execution gets past it.
-                string text;
-                if (!Program.IsCommandValid(Program.Handler.CommandHandler.BotAllCommands, command, out text))
+                if (!IsCommandValid(Handler.CommandHandler.BotAllCommands, command, out string error))
                 {
-                    Logger.Error(message.Author.Username + " failed to execute command \"" + command + "\": " + text);
+                    Logger.Error(message.Author.Username + " failed to execute command \"" + command + "\": " + error);
                     return;
                 }
-                Logger.Command(string.Format("{0}/{1} as {2}: {3}", new object[]
-                {
+                Logger.Command(string.Format("{0}/{1} as {2}: {3}",
                         message.Author.Username,
                         message.Author.Id,
-                        command2.Priority.ToString(),
-                        command
-                }), null);
-                Program.Handler.Run(command, Program.Handler.CommandHandler.BotAllCommands);
+                        cmd.Priority.ToString(),
+                        command));
+                Handler.Run(command, Handler.CommandHandler.BotAllCommands);
             };
         }
 
@@ -499,11 +482,11 @@ namespace Megabot.Launcher
             Logger.Info("Installing Mod commands...");
             foreach (BaseModInternal mod in Global.Mods)
             {
-                foreach (Type type2 in mod.GetType().Assembly.GetTypes())
+                foreach (Type type in mod.GetType().Assembly.GetTypes())
                 {
-                    object[] customAttributes = type2.GetCustomAttributes(typeof(FactoryAttribute), true);
-                    FactoryAttribute factoryAttribute = customAttributes.Length == 0 ? null : (customAttributes[0] as FactoryAttribute);
-                    Handler.CommandHandler.InstallType(factoryAttribute, type2, Handler.CommandHandler.ModCommands);
+                    object[] customAttributes = type.GetCustomAttributes(typeof(FactoryAttribute), true);
+                    FactoryAttribute attribute = customAttributes.Length == 0 ? null : (customAttributes[0] as FactoryAttribute);
+                    Handler.CommandHandler.InstallType(attribute, type, Handler.CommandHandler.ModCommands);
                 }
             }
 
@@ -533,8 +516,7 @@ namespace Megabot.Launcher
                 });
                 Handler.CommandHandler.InstallCommand(Handler.CommandHandler.ModCommands, new Command(mod.Informations.ID.Replace(" ", "").Replace("-", "").ToLower() + "mod", "info", null, delegate
                 {
-                    BaseLibrary.Reply("", mod.Embed(string.Concat(new string[]
-                    {
+                    BaseLibrary.Reply("", mod.Embed(string.Concat(
                         "**Name**: ",
                         mod.Informations.Name,
                         "\n**Version**: ",
@@ -545,8 +527,7 @@ namespace Megabot.Launcher
                         "**Description**: ",
                         mod.Informations.Description,
                         "\n\n**How to use**: ",
-                        mod.HowToUse
-                    }), new Discord.Color?(Discord.Color.Orange)));
+                        mod.HowToUse), Discord.Color.Orange));
                 })
                 {
                     Execution = Command.Executions.Anytime,
@@ -564,19 +545,16 @@ namespace Megabot.Launcher
         /// </summary>
         private static bool IsCommandValid(List<Command> list, string command, out string reason)
         {
-            command = command.Split(new char[]
-            {
-                    ' '
-            })[0];
-            Command command2 = list.Find((Command x) => x.FullName == command || x.Subname == command);
-            if (command2 == null)
+            command = command.Split(' ')[0];
+            Command cmd = list.Find((Command x) => x.FullName == command || x.Subname == command);
+            if (cmd == null)
             {
                 reason = "Command does not exist.";
                 return false;
             }
             if (RuntimeBot != null)
             {
-                switch (command2.Priority)
+                switch (cmd.Priority)
                 {
                     case Command.Priorities.Disabled:
                         reason = "This command is disabled.";
@@ -625,13 +603,13 @@ namespace Megabot.Launcher
 
                 // Console-only commands are refused while any bot is running, whatever their
                 // priority.
-                if (command2.Execution == Command.Executions.LoggedOut)
+                if (cmd.Execution == Command.Executions.LoggedOut)
                 {
                     reason = "The bot needs to be logged out in order to execute this command.";
                     return false;
                 }
             }
-            else if (command2.Execution == Command.Executions.LoggedIn)
+            else if (cmd.Execution == Command.Executions.LoggedIn)
             {
                 reason = "A bot needs to be active and logged in to execute this command.";
                 return false;
