@@ -69,7 +69,7 @@ namespace Megabot.Launcher
                 using (var stream = System.IO.File.Open(File, FileMode.Open, FileAccess.Read))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(AppConfigs));
-                    Instance = ((AppConfigs)serializer.Deserialize(stream));
+                    Instance = (AppConfigs)serializer.Deserialize(stream);
                 }
             }
             catch (InvalidOperationException)

@@ -165,15 +165,15 @@ namespace Megabot.Launcher
 
             for (var i = 0; i < tempAssemblies.Count; i++)
             {
-                var a = tempAssemblies[i];
-                Logger.Loading(Path.GetFileName(a), (i > 0 ? true : false));
+                var path = tempAssemblies[i];
+                Logger.Loading(Path.GetFileName(path), i > 0);
 
                 var type = BaseAssembly.Types.None;
                 Assembly assembly;
 
                 try
                 {
-                    assembly = Assembly.LoadFrom(a);
+                    assembly = Assembly.LoadFrom(path);
 
                     // An assembly holding both bot and mod types is classed as a bot only. LoadMods
                     // never looks at its mod types.
@@ -191,7 +191,7 @@ namespace Megabot.Launcher
                 catch (Exception ex)
                 {
                     // A native library, or an assembly whose references are missing, is skipped.
-                    Logger.Warn($"{Path.GetFileName(a)} could have not been loaded: {ex.Message}");
+                    Logger.Warn($"{Path.GetFileName(path)} could have not been loaded: {ex.Message}");
                     continue;
                 }
 
@@ -202,7 +202,7 @@ namespace Megabot.Launcher
                     Global.LoadedAssemblies.Add(new BaseAssembly()
                     {
                         Assembly = assembly,
-                        AssemblyPath = Path.GetFullPath(a),
+                        AssemblyPath = Path.GetFullPath(path),
                         Type = type,
                     });
                 }
@@ -245,13 +245,13 @@ namespace Megabot.Launcher
                     {
                         // Needs a public parameterless constructor. A failure here is logged and
                         // the remaining types are still tried.
-                        var logoffBot = (Activator.CreateInstance(bot) as BaseBotInternal);
-                        logoffBot.SetInformations(infoAttribute);
-                        Global.LoadedBots.Add(logoffBot);
+                        var loadedBot = Activator.CreateInstance(bot) as BaseBotInternal;
+                        loadedBot.SetInformations(infoAttribute);
+                        Global.LoadedBots.Add(loadedBot);
                         Logger.Info(new Logger.String[]
                         {
                             new Logger.String("+ "),
-                            new Logger.String($"{logoffBot.Informations.ToString()}", Color.Black, Color.YellowGreen)
+                            new Logger.String($"{loadedBot.Informations.ToString()}", Color.Black, Color.YellowGreen)
                         });
                     }
                     catch (Exception ex)
@@ -288,7 +288,7 @@ namespace Megabot.Launcher
 
                     // No exception handling here: a constructor that throws propagates out of
                     // LoadMods and Main, and the remaining mods are not loaded.
-                    var loadedMod = (Activator.CreateInstance(mod) as BaseModInternal);
+                    var loadedMod = Activator.CreateInstance(mod) as BaseModInternal;
                     loadedMod.SetInformations(infoAttribute);
                     Global.LoadedMods.Add(loadedMod);
 
@@ -462,9 +462,9 @@ namespace Megabot.Launcher
             }
 
             Logger.Info($"Installing Mod commands...");
-            foreach (var Mod in Global.Mods)
+            foreach (var mod in Global.Mods)
             {
-                foreach (var type in Mod.GetType().Assembly.GetTypes())
+                foreach (var type in mod.GetType().Assembly.GetTypes())
                 {
                     var attributes = type.GetCustomAttributes(typeof(FactoryAttribute), true);
                     FactoryAttribute attribute = (attributes.Length == 0) ? null : attributes[0] as FactoryAttribute;

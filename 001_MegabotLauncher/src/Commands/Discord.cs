@@ -53,19 +53,19 @@ namespace Megabot.Launcher.Commands
 		[Command(Subname = "playanim", Help = "Plays an animation at high framerate.")]
 		public static void Play()
 		{
-			Megabot.Console.Animator.PlayAnimation(CommandLibrary.Text, Time, PlayMode, false);
+			Megabot.Console.Animator.PlayAnimation(CommandLibrary.Text, Time, PlayMode, Debug);
 		}
 		[Command(Subname = "playrevanim", Help = "Shows a simulated animation at high framerate.")]
 		public static void PlayReverse()
 		{
-			Megabot.Console.Animator.PlayAnimation(CommandLibrary.Text, Time, Console.Animator.Animation.PlayModes.Reverse, false);
+			Megabot.Console.Animator.PlayAnimation(CommandLibrary.Text, Time, Console.Animator.Animation.PlayModes.Reverse, Debug);
 		}
 		[Command(Subname = "animlist", Help = "Shows a simulated animation at high framerate.")]
 		public static string List()
 		{
 			// Each animation becomes one line, e.g. "id (12 frames, 3 speed, Reverse mode only)";
 			// the mode suffix appears only when a play mode is forced.
-			return (Console.Animator.Animations.Select(x => $"{x.ID} ({x.Frames.Length} frames, {x.Speed} speed{(x.ForcePlayMode.HasValue && x.ForcePlayMode.HasValue ? ", " + x.ForcePlayMode.Value + " mode only" : "")})").ToArray()).ToString("\n", "\n");
+			return (Console.Animator.Animations.Select(x => $"{x.ID} ({x.Frames.Length} frames, {x.Speed} speed{(x.ForcePlayMode.HasValue ? ", " + x.ForcePlayMode.Value + " mode only" : "")})").ToArray()).ToString("\n", "\n");
 		}
 	}
 
@@ -116,7 +116,7 @@ namespace Megabot.Launcher.Commands
 		/// <summary>
 		/// Only allowed while no bot is running, because a bot takes the token when it starts.
 		/// </summary>
-		[Command(Subname = "token", Help = "Sets the token for the launcher. Any launched bot will use this token", Execution = Console.Components.Command.Executions.LoggedOut)]
+		[Command(Subname = "token", Help = "Sets the token for the launcher. Any launched bot will use this token", Execution = Command.Executions.LoggedOut)]
 		public static string Token
 		{
 			get

@@ -19,7 +19,7 @@ namespace Megabot.Launcher.Commands
         /// </summary>
         [Console.Command(Subname = "playanim", Help = "Plays an animation at high framerate.")]
         public static void Play()
-            => AnimatorComponent.PlayAnimation(CommandLibrary.Text, Time, Console.Animator.Animation.PlayModes.Normal, Debug);
+            => AnimatorComponent.PlayAnimation(CommandLibrary.Text, Time, PlayMode, Debug);
 
         [Console.Command(Subname = "playrevanim", Help = "Shows a simulated animation at high framerate.")]
         public static void PlayReverse()
@@ -31,6 +31,6 @@ namespace Megabot.Launcher.Commands
         /// </summary>
         [Console.Command(Subname = "animlist", Help = "Shows a simulated animation at high framerate.")]
         public static string List()
-            => StringArrayEx.ToString(AnimatorComponent.Animations.Select(x => $"{x.ID} ({x.Frames.Length} frames, {x.Speed} speed{(x.ForcePlayMode != null && x.ForcePlayMode.HasValue ? $", {x.ForcePlayMode.Value.ToString()} mode only" : "")})").ToArray(), "\n", "\n");
+            => StringArrayEx.ToString(AnimatorComponent.Animations.Select(x => $"{x.ID} ({x.Frames.Length} frames, {x.Speed} speed{(x.ForcePlayMode.HasValue ? $", {x.ForcePlayMode.Value} mode only" : "")})").ToArray(), "\n", "\n");
     }
 }
