@@ -5,7 +5,7 @@ using Xunit;
 namespace Megabot.Tests
 {
     /// <summary>
-    /// The bot jobs of each launcher part, with the example bot logged in on the local stand-in
+    /// The bot commands of each launcher part, with the example bot logged in on the local stand-in
     /// for Discord (stubs/DiscordServer): lines typed into the stand-in are chat messages, and it
     /// prints what the bot sends.
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace Megabot.Tests
 {
     /// <summary>
-    /// The console jobs of each launcher part, typed into it as it runs.
+    /// The console commands of each launcher part, typed into it as it runs.
     /// </summary>
     public class ConsoleTests
     {
